@@ -14,7 +14,6 @@ namespace GenericHid
     /// </remarks>
     internal partial class FrmMain : Form
     {
-        private delegate void MarshalToForm(string action, string textToAdd);
         
         private static int TAB_KP_LAYER_0 = 0;
         private static int TAB_KP_LAYER_1 = 1;

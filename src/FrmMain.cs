@@ -8,6 +8,27 @@ namespace GenericHid
 	partial class FrmMain
 	{
         internal delegate void MarshalToForm(string action, string formText);
+
+        internal static FrmMain FrmMy;
+
+        private USBHIDCommunication usbhid_communication;
+        private USBPMCProtocol usbpmc;
+        private PMCConfig pmc_config;
+        private KeypadTables keypad_tables;
+        private XMLFileRW xml_file_rw;
+        private KeycodeArray keycodeArray;
+        private KeyCodeChooser keycode_chooser;
+        private byte[,,] keycode_panel_array;
+        private bool bool_keypad_size_6x10 = false;
+        private int iActiveTab = TAB_KP_LAYER_0;
+        private OutputControl output_control;
+        private ErrorView errorView;
+        private string strSoftwareName = "USB-PMC Tool";
+
+        public FrmMain()
+        {
+            InitializeComponent();
+        }
 		
 		/// <summary>
 		/// Only the list-box actions do anything here. The other action names are accepted and

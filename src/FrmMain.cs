@@ -710,8 +710,10 @@ namespace GenericHid
                 }
             }
 
-            // The active layer is drawn again so the panel matches the new grid size.
-            fillTableAPanelWithData(iActiveTab, keycode_panel_array);
+            // The active layer is drawn again so the panel matches the new grid size. Its own
+            // array is used, because readKeycodeTable gets here with another layer's array.
+            if (iActiveTab < KeycodeArray.NUMBER_OF_KEYPAD_LAYERS)
+                fillTableAPanelWithData(iActiveTab, keycodeArray.getKeycodeArray(iActiveTab));
         }
 
         private void programKeycodeTable(int index, byte[,,] arr)

@@ -79,7 +79,7 @@ namespace GenericHid
             this.checkBoxSecondKeycode.Name = "checkBoxSecondKeycode";
             this.checkBoxSecondKeycode.Size = new System.Drawing.Size(115, 20);
             this.checkBoxSecondKeycode.TabIndex = 1;
-            this.checkBoxSecondKeycode.Text = "Second key code";
+            this.checkBoxSecondKeycode.Text = "Second key";
             this.checkBoxSecondKeycode.CheckedChanged += new System.EventHandler(this.checkBoxSecondKeycode_CheckedChanged);
             //
             // cbSecondKeycode

@@ -94,7 +94,8 @@ namespace GenericHid
         public void LoadFileFillsSettingsGridsAndButtons()
         {
             Ui.Get<TabControl>(form, "tabControl1").SelectedIndex = 2;
-            Ui.ChooseKey(form, "b_z2_s1", 0x28, 0, false, "OK");
+            Ui.Get<ComboBox>(form, "cb_keypad_size").SelectedIndex = 1;
+            Ui.ChooseKey(form, "b_z5_s9", 0x28, 0, false, "OK");
             Ui.Get<ComboBox>(form, "cb_keypad_table").SelectedIndex = 6;
             string path = SaveFile();
             form.Close();
@@ -103,8 +104,9 @@ namespace GenericHid
             Ui.Get<TabControl>(form, "tabControl1").SelectedIndex = 2;
             Ui.Modal(() => Ui.Tool(form, "tsbLoadFile"), Ui.FileName(path));
 
-            Assert.Equal("Enter", Ui.Get<Button>(form, "b_z2_s1").Text);
-            Assert.Equal("0x00, 0x28", Ui.Cell(form, 2, 2, 1));
+            Assert.Equal(1, Ui.Get<ComboBox>(form, "cb_keypad_size").SelectedIndex);
+            Assert.Equal("Enter", Ui.Get<Button>(form, "b_z5_s9").Text);
+            Assert.Equal("0x00, 0x28", Ui.Cell(form, 2, 5, 9));
             Assert.Equal("0x00, 0x0a", Ui.Cell(form, 0, 0, 6));
             Assert.Equal(6, Ui.Get<ComboBox>(form, "cb_keypad_table").SelectedIndex);
             Assert.Equal("11.1 cps", Ui.Get<ComboBox>(form, "cb_keypad_rate").SelectedItem);

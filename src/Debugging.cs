@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Text;
 
 
 namespace GenericHid
@@ -20,7 +21,7 @@ namespace GenericHid
 
 		[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
 		internal static extern int FormatMessage(int dwFlags, ref long lpSource, int dwMessageId, int dwLanguageZId,
-			string lpBuffer, int nSize, int Arguments);
+			StringBuilder lpBuffer, int nSize, int Arguments);
 
 
 		#endregion
@@ -37,8 +38,8 @@ namespace GenericHid
 			int ErrorCode = 0;
 			string msgText;
 
-			// Create string to receive message text:
-			msgText = new string(Convert.ToChar(0), 129);
+			// Create buffer to receive message text:
+			StringBuilder msgBuffer = new StringBuilder(129);
 
 			// Get API error number:
 			ErrorCode = Marshal.GetLastWin32Error();
@@ -48,7 +49,8 @@ namespace GenericHid
 			// The buffer holds 129 characters but only 128 are offered, leaving one spare for the
 			// terminator. Result is the number of characters written, and 0 if no message was
 			// found.
-			Result = FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, ref args, ErrorCode, 0, msgText, 128, 0);
+			Result = FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, ref args, ErrorCode, 0, msgBuffer, 128, 0);
+			msgText = msgBuffer.ToString();
 
 			// Trim Function's output, remove the trailing characters.
 			if (Result > 2)

@@ -60,6 +60,10 @@ namespace GenericHid
             Ui.Get<TextBox>(form, "txtProductID").Text = "1012";
             Ui.Tool(form, "tsbWriteCurrLayerToPMC");
             Assert.Equal(new[] { "Device not found.", "Command 32: no answer from the USB-PMC.", "Error while programming keypad table on PMC!" }, Ui.Log(form).Skip(Ui.Log(form).Length - 3));
+
+            // The error text that FindTheHid logs for a failing API call.
+            Assert.False(Hid.CloseHandle(Hid.INVALID_HANDLE_VALUE));
+            Assert.Equal("\r\nCloseHandle\r\nResult = The handle is invalid.\r\n", new Debugging().ResultOfAPICall("CloseHandle"));
         }
 
         [Fact]

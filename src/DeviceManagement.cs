@@ -397,7 +397,7 @@ namespace GenericHid
 
                 // Find out if the create failed.
 
-                if (((System.Int32)deviceNotificationHandle == 0))
+                if (deviceNotificationHandle == IntPtr.Zero)
                 {
                     return false;
                 }

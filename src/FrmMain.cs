@@ -796,13 +796,14 @@ namespace GenericHid
         {
             int i = 0;
 
-            OpenFileDialog dlg = new OpenFileDialog();
+            using (OpenFileDialog dlg = new OpenFileDialog())
+            {
+                var result = dlg.ShowDialog();
+                if (result != DialogResult.OK)
+                    return;
 
-            var result = dlg.ShowDialog();
-            if (result != DialogResult.OK)
-                return;
-
-            xml_file_rw.readPMCXMLFile(dlg.FileName, ref pmc_config, ref keypad_tables);
+                xml_file_rw.readPMCXMLFile(dlg.FileName, ref pmc_config, ref keypad_tables);
+            }
 
             // The size is taken from the file before the layers are unpacked, because getTable
             // needs it to lay the bytes out.
@@ -837,25 +838,26 @@ namespace GenericHid
         private void SaveConfigKpLayerXMLFile()
         {
             int i = 0;
-            SaveFileDialog dlg = new SaveFileDialog();
-
-            var result = dlg.ShowDialog();
-            if (result != DialogResult.OK)
-                return;
-
-            // Tables left from an earlier save are cleared so the file holds only the current
-            // layers.
-            keypad_tables.removeAll();
-
-            pmc_config.keypad.keypad_size_6x10 = bool_keypad_size_6x10;
-           
-            for (i = 0; i < KeycodeArray.NUMBER_OF_KEYPAD_LAYERS; i++)
+            using (SaveFileDialog dlg = new SaveFileDialog())
             {
-                keycode_panel_array = keycodeArray.getKeycodeArray(i);
-                keypad_tables.addTable(i, keycode_panel_array, bool_keypad_size_6x10);
-            }
+                var result = dlg.ShowDialog();
+                if (result != DialogResult.OK)
+                    return;
 
-            xml_file_rw.createPMCXMLFile(dlg.FileName, pmc_config, keypad_tables);
+                // Tables left from an earlier save are cleared so the file holds only the current
+                // layers.
+                keypad_tables.removeAll();
+
+                pmc_config.keypad.keypad_size_6x10 = bool_keypad_size_6x10;
+           
+                for (i = 0; i < KeycodeArray.NUMBER_OF_KEYPAD_LAYERS; i++)
+                {
+                    keycode_panel_array = keycodeArray.getKeycodeArray(i);
+                    keypad_tables.addTable(i, keycode_panel_array, bool_keypad_size_6x10);
+                }
+
+                xml_file_rw.createPMCXMLFile(dlg.FileName, pmc_config, keypad_tables);
+            }
 
 
         }

@@ -20,7 +20,7 @@ namespace GenericHid
 		internal const short FORMAT_MESSAGE_FROM_SYSTEM = 0x1000;
 
 		[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-		internal static extern int FormatMessage(int dwFlags, ref long lpSource, int dwMessageId, int dwLanguageZId,
+		internal static extern int FormatMessage(int dwFlags, ref long lpSource, int dwMessageId, int dwLanguageId,
 			StringBuilder lpBuffer, int nSize, int Arguments);
 
 

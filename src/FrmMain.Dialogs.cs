@@ -35,7 +35,7 @@ namespace GenericHid
         {
         }
 
-        private static FrmMain transDefaultFormFrmMain = null;
+        private static FrmMain defaultInstance = null;
         
         /// <summary>
         /// Sends the update command only after the user confirms. The first argument becomes 103
@@ -43,8 +43,8 @@ namespace GenericHid
         /// </summary>
         private void buttonUpdate_Click(object sender, EventArgs e)
         {
-            byte zip = 0;
-            byte oneCmd = 255;
+            byte arg = 0;
+            byte cmd = 255;
             // Acts only when the click comes from buttonUpdate, so the handler does nothing if
             // wired to another control.
             if (sender.Equals(this.buttonUpdate))
@@ -53,8 +53,8 @@ namespace GenericHid
                     "You are sure that you want update the device.", "Attention!", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                 if (answer == DialogResult.OK)
                 {
-                    oneCmd = 103;
-                    usbpmc.send_cmd(oneCmd, zip, 0);
+                    cmd = 103;
+                    usbpmc.send_cmd(cmd, arg, 0);
                 }
             }
         }

@@ -272,7 +272,7 @@ namespace GenericHid
 
             // This runs before the HID objects exist, so it must not touch usbpmc. bSet is false
             // because the config holds nothing to select yet.
-            fillKeypadRadComboBoxWithData(pmc_config, false);
+            fillKeypadRateComboBoxWithData(pmc_config, false);
 
 
             try
@@ -384,15 +384,15 @@ namespace GenericHid
             Application.Run(new FrmMain());
         }
 
-        internal static FrmMain TransDefaultFormFrmMain
+        internal static FrmMain DefaultInstance
         {
             get
             {
-                if (transDefaultFormFrmMain == null)
+                if (defaultInstance == null)
                 {
-                    transDefaultFormFrmMain = new FrmMain();
+                    defaultInstance = new FrmMain();
                 }
-                return transDefaultFormFrmMain;
+                return defaultInstance;
             }
         }
 
@@ -402,14 +402,14 @@ namespace GenericHid
             ScrollToBottomOfListBox();
         }
 
-        public void fillAllTableAPanelWithData(byte[,,] arr)
+        public void fillAllTablesAndPanelWithData(byte[,,] arr)
         {
             fillButtonPanelWithData(arr);
             for (int i = 0; i < KeycodeArray.NUMBER_OF_KEYPAD_LAYERS; i++)
                 fillTableWithData(i, arr);
         }
 
-        public void fillTableAPanelWithData(int index, byte[,,] arr)
+        public void fillTableAndPanelWithData(int index, byte[,,] arr)
         {
             fillButtonPanelWithData(arr);
             fillTableWithData(index, arr);
@@ -713,7 +713,7 @@ namespace GenericHid
             // The active layer is drawn again so the panel matches the new grid size. Its own
             // array is used, because readKeycodeTable gets here with another layer's array.
             if (iActiveTab < KeycodeArray.NUMBER_OF_KEYPAD_LAYERS)
-                fillTableAPanelWithData(iActiveTab, keycodeArray.getKeycodeArray(iActiveTab));
+                fillTableAndPanelWithData(iActiveTab, keycodeArray.getKeycodeArray(iActiveTab));
         }
 
         private void programKeycodeTable(int index, byte[,,] arr)
@@ -788,7 +788,7 @@ namespace GenericHid
             }
 
             progressBar1.Value = progressBar1.Maximum;
-            fillTableAPanelWithData(index, arr);
+            fillTableAndPanelWithData(index, arr);
 
         }
 
@@ -930,7 +930,7 @@ namespace GenericHid
             if (prev_tab != iActiveTab && iActiveTab < 4)
             {
                 keycode_panel_array = keycodeArray.getKeycodeArray(iActiveTab);
-                fillTableAPanelWithData(iActiveTab, keycode_panel_array);
+                fillTableAndPanelWithData(iActiveTab, keycode_panel_array);
             }
         }
         private void monport_event(object sender, EventArgs e)
@@ -1066,7 +1066,7 @@ namespace GenericHid
             gpo_event(checkBox_led5, EventArgs.Empty);
         }
 
-        private void fillKeypadRadComboBoxWithData(PMCConfig config, bool bSet)
+        private void fillKeypadRateComboBoxWithData(PMCConfig config, bool bSet)
         {
 
             // The 32 rate strings are added every time this is called, so a second call would list

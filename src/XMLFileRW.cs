@@ -145,12 +145,12 @@ namespace GenericHid
         {
             XmlNode tempNode;
             XmlAttribute att;
-            int numer_x;
+            int cols;
             
             if (size_6x10)
-                numer_x = 10;
+                cols = 10;
             else
-                numer_x = 8;
+                cols = 8;
             
             int row;
             int col;
@@ -178,7 +178,7 @@ namespace GenericHid
                     // Row-major index with the row width taken from the keypad size. In 6x10, row
                     // 2 column 3 gives 2*10+3 = 23; in 8x8 it gives 2*8+3 = 19. The writer must
                     // use the same width.
-                    int kp_index = (row * numer_x) + col;
+                    int kp_index = (row * cols) + col;
 
                     // Takes the text after the first 'x' and parses it as hex, so "0x1F" gives 31.
                     // With no 'x', IndexOf returns -1 and the whole text is parsed as hex.
@@ -304,12 +304,12 @@ namespace GenericHid
 
         private void addKeypadTables(XmlNode root, XmlDocument doc, KeypadTables tables, bool size_6x10)
         {
-            XmlNode xmlNodeKeypas, xmlNodeKeypadTable, node;
+            XmlNode xmlNodeKeypad, xmlNodeKeypadTable, node;
             XmlAttribute att;
             KeypadTables.KeypadTable table;
             int rows, cols;
 
-            // These dimensions must match numer_x in readKeypadTables: 6 rows of 10, or 8 rows of
+            // These dimensions must match cols in readKeypadTables: 6 rows of 10, or 8 rows of
             // 8, which is 60 or 64 keys.
             if (size_6x10)
             {
@@ -323,8 +323,8 @@ namespace GenericHid
             }
 
             // KEYPAD
-            xmlNodeKeypas = doc.CreateElement(strKeypadElmName);
-            root.AppendChild(xmlNodeKeypas);
+            xmlNodeKeypad = doc.CreateElement(strKeypadElmName);
+            root.AppendChild(xmlNodeKeypad);
 
             int kp_index;
             int tables_to_save = tables.getNumberOfTables();
@@ -338,7 +338,7 @@ namespace GenericHid
                 if (table != null)
                 {
                     xmlNodeKeypadTable = doc.CreateElement(strKeypadTableElmName);
-                    xmlNodeKeypas.AppendChild(xmlNodeKeypadTable);
+                    xmlNodeKeypad.AppendChild(xmlNodeKeypadTable);
                     
                     att = doc.CreateAttribute(strKeypadTableNrAttName);
                     att.InnerText = Convert.ToString(table.table_index);

@@ -147,7 +147,7 @@ namespace GenericHid
                     // The dbcc_name parameter of devBroadcastDeviceInterface contains the device name.
                     // Compare the name to the path name of the device.
 
-                    stringSize = Convert.ToInt32((devBroadcastHeader.dbch_size - 32) / 2);
+                    stringSize = (devBroadcastHeader.dbch_size - 32) / 2;
                    
                     // The name is stored as a null-terminated string so set the size of the array to 
                     // the size of the string + 1.
@@ -203,7 +203,7 @@ namespace GenericHid
                 deviceInfoSet = SetupDiGetClassDevs
                    (ref myGuid,      // Interface class GUID.
                    IntPtr.Zero,      // Enumerator (not used).
-                   (IntPtr)0,        // Window handle (not used).
+                   IntPtr.Zero,      // Window handle (not used).
                       DIGCF_PRESENT |  // Only devices that are present.
                       DIGCF_DEVICEINTERFACE);   // Function class devices.
 

@@ -176,17 +176,14 @@ namespace GenericHid
                 // To scroll to the bottom of the list one approach is to set
                 // the index of the last item in the list as the selected item.
 
-                int i = 0;
                 // Selecting the last item makes the list box scroll to it. On an empty list this
                 // sets the index to -1, which clears the selection.
                 lstResults.SelectedIndex = (lstResults.Items.Count - 1);
 
-                i = 1;
-
                 // Once the list holds more than 1000 entries it is trimmed here, so the log never
                 // grows without bound.
                 if (lstResults.Items.Count > 1000) {
-                    for (i = 1; i <= 500; i++) { 
+                    for (int i = 1; i <= 500; i++) { 
                         // The loop keeps the first four entries (the version line, the blank line
                         // and the next two) and drops the 500 entries after them, so the list
                         // shrinks from just over 1000 back to about 500.
@@ -1024,11 +1021,11 @@ namespace GenericHid
                 cb_keypad_size.SelectedIndex = 0;
 
 
-            // These casts assume the stored values are valid combo indexes. An index out of range
-            // throws ArgumentOutOfRangeException.
-            cb_keypad_table.SelectedIndex = (int)config.keypad.keypad_table;
-            cb_keypad_delay.SelectedIndex = (int)config.keypad.keypad_delay;
-            cb_keypad_rate.SelectedIndex = (int)config.keypad.keypad_rate;
+            // The stored values are taken as combo indexes. An index out of range throws
+            // ArgumentOutOfRangeException.
+            cb_keypad_table.SelectedIndex = config.keypad.keypad_table;
+            cb_keypad_delay.SelectedIndex = config.keypad.keypad_delay;
+            cb_keypad_rate.SelectedIndex = config.keypad.keypad_rate;
             checkBox_keypad_asciiout.Checked = config.keypad.keypad_asciiout;
 
             checkBox_gpo_mode.Checked = config.gpo.gpo_mode_on;
@@ -1039,7 +1036,6 @@ namespace GenericHid
             checkBox_led3.Checked = config.gpo.led[3].active;
             checkBox_led4.Checked = config.gpo.led[4].active;
             checkBox_led5.Checked = config.gpo.led[5].active;
-            checkBox_led0.Checked = config.gpo.led[0].active;
 
             tbVersion.Text = config.strPMCVersion;
         }

@@ -50,9 +50,7 @@ namespace GenericHid
         {
             KeypadTable keypadtable = new KeypadTable();
             keypadtable.table_index = index;
-            int n = table.GetLength(0);
-            int m = table.GetLength(1);
-            int i, size_y;
+            int n, m, i, size_y;
             if (size_6x10)
             {
                 size_y = 10;
@@ -96,16 +94,13 @@ namespace GenericHid
         /// </summary>
         public Boolean removeTable(int index)
         {
-            KeypadTable temp = new KeypadTable();
-            temp = tablelist.Find(o => o.table_index == index);
+            KeypadTable temp = tablelist.Find(o => o.table_index == index);
             return tablelist.Remove(temp);       
         }
 
         public KeypadTable getTable(int index)
         {
-            KeypadTable temp = new KeypadTable();
-            temp = tablelist.Find(o => o.table_index == index);
-            return temp;
+            return tablelist.Find(o => o.table_index == index);
         }
 
         /// <summary>
@@ -114,8 +109,7 @@ namespace GenericHid
         /// </summary>
         public Boolean getTable(int index, ref byte[,,] table, Boolean size_6x10)
         {
-            KeypadTable temp = new KeypadTable();
-            temp = getTable(index);
+            KeypadTable temp = getTable(index);
             if (temp == null) return false;
 
             int n, m, size_y;
@@ -152,15 +146,14 @@ namespace GenericHid
         /// </summary>
         public Boolean getTable(int index, ref Int16[] table)
         {
-            KeypadTable temp = new KeypadTable();
-            temp = getTable(index);
+            KeypadTable temp = getTable(index);
             if (temp == null) return false;
             int n = table.GetLength(0);
             if (n > KeypadTable.KEYPAD_SIZE) return false;
 
             for (int i = 0; i < n; i++)
             {
-                table[i] = (Int16)temp.table[i];
+                table[i] = temp.table[i];
             }
             return true;
         }

@@ -249,7 +249,7 @@ namespace GenericHid
 
                 // Inverts the formula in get_keypad_rate_str and rounds to the nearest index.
                 // Despite the one-decimal display, "11.1 cps" still maps back to 11.
-                ushort index = (ushort)Math.Round((Math.Log((double)value / 29.071) / -0.0872), 0);
+                ushort index = (ushort)Math.Round((Math.Log(value / 29.071) / -0.0872), 0);
                 return set_keypad_rate(index);
             }
 

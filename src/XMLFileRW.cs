@@ -143,8 +143,6 @@ namespace GenericHid
 
         private void readKeypadTables(XmlNode kp_node, ref KeypadTables tables, bool size_6x10)
         {
-            XmlNode tempNode;
-            XmlAttribute att;
             int cols;
             
             if (size_6x10)

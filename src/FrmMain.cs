@@ -250,7 +250,7 @@ namespace GenericHid
                     }
                 }
 
-                for (int i = 0; i < 4; i++) {
+                for (int i = 0; i < KeycodeArray.NUMBER_OF_KEYPAD_LAYERS; i++) {
                      DataGridViewCell c = getTable(i).Rows[z].HeaderCell;
                      c.Value = "Z " + z;
                 }
@@ -923,8 +923,8 @@ namespace GenericHid
 
             iActiveTab = ((TabControl)sender).SelectedIndex;
 
-            // Tab indexes of 4 and above are not keypad layers, so they leave the panel alone.
-            if (prev_tab != iActiveTab && iActiveTab < 4)
+            // The configuration tab is not a keypad layer, so it leaves the panel alone.
+            if (prev_tab != iActiveTab && iActiveTab < KeycodeArray.NUMBER_OF_KEYPAD_LAYERS)
             {
                 keycode_panel_array = keycodeArray.getKeycodeArray(iActiveTab);
                 fillTableAndPanelWithData(iActiveTab, keycode_panel_array);
